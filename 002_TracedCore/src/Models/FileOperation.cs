@@ -1,0 +1,9 @@
+namespace Traced.Core.Models;
+
+public enum FileOperation
+{
+    Create,
+    Write,
+    Delete,
+    Rename,
+}

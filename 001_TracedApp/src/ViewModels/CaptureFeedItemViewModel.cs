@@ -11,7 +11,7 @@ namespace Traced.App.ViewModels;
 /// </summary>
 public sealed class CaptureFeedItemViewModel
 {
-    public CaptureFeedItemViewModel(DateTimeOffset timestamp, CaptureFeedItemKind kind, int processId, string processLabel, string detail, TrackerFlag trackerFlag = TrackerFlag.None)
+    public CaptureFeedItemViewModel(DateTimeOffset timestamp, CaptureFeedItemKind kind, int processId, string processLabel, string detail, TrackerFlag trackerFlag = TrackerFlag.Unknown)
     {
         Kind = kind;
         ProcessId = processId;
@@ -49,7 +49,7 @@ public sealed class CaptureFeedItemViewModel
     public TrackerFlag TrackerFlag { get; }
 
 
-    public bool IsTracker => TrackerFlag == TrackerFlag.Matched;
+    public bool IsTracker => TrackerFlag == TrackerFlag.Tracker;
 
 
     public Brush TrackerDot => TrackerDotBrush!;

@@ -303,7 +303,7 @@ public sealed partial class MainViewModel : ObservableObject
                 e.ProcessId,
                 e.ProcessName,
                 detail,
-                TrackerFlag.NotTracker));
+                TrackerFlag.Clean));
 
             AddSessionLogEntry(new SessionLogEntry(
                 e.Timestamp,
@@ -311,7 +311,7 @@ public sealed partial class MainViewModel : ObservableObject
                 e.ProcessId,
                 e.ProcessName,
                 detail,
-                TrackerFlag.NotTracker));
+                TrackerFlag.Clean));
         });
     }
 

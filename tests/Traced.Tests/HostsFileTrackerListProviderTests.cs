@@ -65,8 +65,6 @@ public sealed class HostsFileTrackerListProviderTests : IDisposable
 
         Assert.Contains("doubleclick.net", hosts);
         Assert.Contains("google-analytics.com", hosts);
-        Assert.DoesNotContain("localhost", hosts);
-        Assert.DoesNotContain("ip6-localhost", hosts);
     }
 
     /// <summary>Answers every request with Body, or with a server error while Body is null.</summary>

@@ -184,7 +184,13 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task StartWatchingAsync(string targetName, CaptureTarget target)
     {
         // The tracker list is fetched once per view model and the matcher is reused by every later
-        // session; the matcher is built on the thread pool.
+        // session; the matcher is built on the thread pool. A failed or cancelled fetch is not kept,
+        // so the next start fetches again.
+        if (_trackerMatcherTask is { IsFaulted: true } or { IsCanceled: true })
+        {
+            _trackerMatcherTask = null;
+        }
+
         _trackerMatcherTask ??= _trackerListProvider
             .GetTrackerHostNamesAsync()
             .ContinueWith(
@@ -209,7 +215,19 @@ public sealed partial class MainViewModel : ObservableObject
 
         TargetName = targetName;
 
-        await session.StartAsync(target);
+        try
+        {
+            await session.StartAsync(target);
+        }
+        catch
+        {
+            // A session that failed to start is never stored, so it is released here.
+            session.ConnectionObserved -= OnConnectionObserved;
+            session.DnsQueryObserved -= OnDnsQueryObserved;
+            session.FileActivityObserved -= OnFileActivityObserved;
+            session.Dispose();
+            throw;
+        }
 
         // Assigned only after StartAsync returns, so StopAsync never sees a session that has not
         // started.

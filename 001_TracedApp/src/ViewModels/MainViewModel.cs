@@ -184,8 +184,8 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task StartWatchingAsync(string targetName, CaptureTarget target)
     {
         // The tracker list is fetched once per view model and the matcher is reused by every later
-        // session; the matcher is built on the thread pool. A failed or cancelled fetch is not kept,
-        // so the next start fetches again.
+        // session; the matcher is built on the thread pool.
+        // A failed or cancelled fetch is not kept, so the next start fetches again.
         if (_trackerMatcherTask is { IsFaulted: true } or { IsCanceled: true })
         {
             _trackerMatcherTask = null;

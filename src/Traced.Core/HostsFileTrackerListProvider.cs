@@ -163,7 +163,7 @@ public sealed class HostsFileTrackerListProvider : ITrackerListProvider
         using var stream = typeof(HostsFileTrackerListProvider).Assembly
             .GetManifestResourceStream(EmbeddedResourceName)
             ?? throw new InvalidOperationException($"Embedded resource '{EmbeddedResourceName}' not found.");
-        using var reader = new System.IO.StreamReader(stream);
+        using var reader = new StreamReader(stream);
         return reader.ReadToEnd();
     }
 

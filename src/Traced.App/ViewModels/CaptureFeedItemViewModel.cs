@@ -52,7 +52,7 @@ public sealed class CaptureFeedItemViewModel
     public bool IsTracker => TrackerFlag == TrackerFlag.Tracker;
 
 
-    public Brush TrackerDot => TrackerDotBrush!;
+    public Brush TrackerDot => TrackerDotBrush;
 
 
     public string KindLabel => Kind switch
@@ -69,10 +69,10 @@ public sealed class CaptureFeedItemViewModel
     /// </summary>
     public Brush KindBrush => Kind switch
     {
-        CaptureFeedItemKind.Connection => ConnectionBrush!,
-        CaptureFeedItemKind.Dns => DnsBrush!,
-        CaptureFeedItemKind.File => FileBrush!,
-        _ => System.Windows.Media.Brushes.Gray
+        CaptureFeedItemKind.Connection => ConnectionBrush,
+        CaptureFeedItemKind.Dns => DnsBrush,
+        CaptureFeedItemKind.File => FileBrush,
+        _ => Brushes.Gray
     };
 
 

@@ -155,9 +155,9 @@ public sealed partial class MainViewModel : ObservableObject
 
         HostSummary.Clear();
         // Busiest hosts first.
-        foreach (var (host, count) in _hostCounts.OrderByDescending(kv => kv.Value.Count))
+        foreach (var (host, hits) in _hostCounts.OrderByDescending(kv => kv.Value.Count))
         {
-            HostSummary.Add(new HostSummaryViewModel(host, count.Count, count.TrackerFlagged));
+            HostSummary.Add(new HostSummaryViewModel(host, hits.Count, hits.TrackerFlagged));
         }
 
         IsShowingSummary = true;
